@@ -20,7 +20,7 @@ namespace MelreNo.Jobs
 
         public IJobExecutor GetExecutor(JobType type)
         {
-            // Only FTP, SFTP and Exe resolve an executor. TSQL, REST and any other value throw
+            // Only FTP, SFTP and Executable resolve an executor. TSQL, REST and any other value throw
             // NotSupportedException at this call.
             return type switch
             {
@@ -34,7 +34,7 @@ namespace MelreNo.Jobs
                 JobType.REST => throw new NotSupportedException(
                     $"JobType REST nicht unterstützt oder Executor fehlt: {type}"),
 
-                JobType.Exe => _provider.GetRequiredService<ExecutableJobExecutor>(),
+                JobType.Executable => _provider.GetRequiredService<ExecutableJobExecutor>(),
 
                 _ => throw new NotSupportedException(
                     $"JobType nicht unterstützt oder Executor fehlt: {type}")

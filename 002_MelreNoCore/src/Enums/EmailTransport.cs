@@ -1,0 +1,7 @@
+namespace MelreNo.Core.Enums;
+
+public enum EmailTransport
+{
+    Smtp,
+    Graph
+}
