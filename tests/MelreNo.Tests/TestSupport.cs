@@ -1,6 +1,11 @@
+using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using MelreNo.Data.Context;
+using MelreNo.Service.Helpers;
 using Microsoft.EntityFrameworkCore;
+using Serilog;
+using Serilog.Core;
+using Serilog.Events;
 
 namespace MelreNo.Tests;
 
@@ -15,6 +20,17 @@ public static class TestSupport
     {
         Directory.CreateDirectory(BaseDirectory);
         Environment.SetEnvironmentVariable("MELRENO_BASEDIR", BaseDirectory);
+        Log.Logger = JobRunLog.JobRunBatched(new LoggerConfiguration().MinimumLevel.Debug().WriteTo,
+            sinks => sinks.Sink(LogLines)).CreateLogger();
+    }
+
+    /// <summary>Every line the service's code logs during the tests, as the sinks receive them.</summary>
+    public static readonly LineSink LogLines = new();
+
+    public class LineSink : ILogEventSink
+    {
+        public readonly ConcurrentQueue<string> Lines = new();
+        public void Emit(LogEvent logEvent) => Lines.Enqueue(logEvent.RenderMessage());
     }
 
     public static string TempDirectory()
