@@ -51,6 +51,26 @@ public partial class JobEditorViewModel : ObservableObject, INotifyDataErrorInfo
     // Performance: Flag to prevent Job_PropertyChanged notifications during bulk field initialization in SetJob()
     private bool _isInitializing;
 
+    /// <summary>
+    /// Starts with a new job. The choice lists, NextRuns and the time text exist before the job is
+    /// set, because setting it runs the preview and validation; SetJob then takes the schedule
+    /// fields from the new job without rebuilding its cron expression.
+    /// </summary>
+    public JobEditorViewModel(ISchedulerRepository repository, IJobNotificationService notificationService)
+    {
+        _repository = repository;
+        _notificationService = notificationService;
+
+        ScheduleModes = Enum.GetValues<ScheduleMode>().ToList();
+        JobTypes = Enum.GetValues<JobType>().ToList();
+        TransferDirections = Enum.GetValues<TransferDirection>().ToList();
+        nextRuns = new ObservableCollection<string>();
+        dailyTimeString = string.Empty;
+
+        SetJob(new JobDefinition { Id = Guid.NewGuid() });
+        Validate();
+    }
+
     [ObservablePropertyAttribute]
     private JobDefinition job;
 

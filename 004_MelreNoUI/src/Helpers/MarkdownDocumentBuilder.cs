@@ -1,0 +1,116 @@
+using System.Windows;
+using System.Windows.Documents;
+using System.Windows.Media;
+using Markdig;
+using Markdig.Syntax;
+using Markdig.Syntax.Inlines;
+
+namespace MelreNo.UI.Helpers;
+
+/// <summary>
+/// Turns Markdown (parsed by Markdig) into a FlowDocument: headings, paragraphs, lists, quotes, code
+/// and the common inline forms.
+/// </summary>
+public static class MarkdownDocumentBuilder
+{
+    public static FlowDocument Build(string markdown)
+    {
+        var document = new FlowDocument { PagePadding = new Thickness(8), FontSize = 13 };
+        foreach (var block in Markdown.Parse(markdown ?? string.Empty))
+        {
+            if (ToBlock(block) is { } converted)
+                document.Blocks.Add(converted);
+        }
+        return document;
+    }
+
+    private static System.Windows.Documents.Block? ToBlock(Markdig.Syntax.Block block)
+    {
+        switch (block)
+        {
+            case HeadingBlock heading:
+                var title = new Paragraph { FontWeight = FontWeights.Bold, FontSize = heading.Level switch { 1 => 20, 2 => 16, _ => 14 } };
+                AddInlines(title.Inlines, heading.Inline);
+                return title;
+
+            case ParagraphBlock paragraph:
+                var text = new Paragraph();
+                AddInlines(text.Inlines, paragraph.Inline);
+                return text;
+
+            case ListBlock list:
+                var result = new List { MarkerStyle = list.IsOrdered ? TextMarkerStyle.Decimal : TextMarkerStyle.Disc };
+                foreach (var item in list.OfType<ListItemBlock>())
+                {
+                    var listItem = new ListItem();
+                    foreach (var child in item)
+                        if (ToBlock(child) is { } converted)
+                            listItem.Blocks.Add(converted);
+                    result.ListItems.Add(listItem);
+                }
+                return result;
+
+            case QuoteBlock quote:
+                var section = new Section { Margin = new Thickness(16, 0, 0, 0), Foreground = Brushes.DimGray };
+                foreach (var child in quote)
+                    if (ToBlock(child) is { } converted)
+                        section.Blocks.Add(converted);
+                return section;
+
+            case CodeBlock code:
+                return new Paragraph(new Run(string.Join("\n", code.Lines.Lines.Take(code.Lines.Count))))
+                {
+                    FontFamily = new FontFamily("Consolas")
+                };
+
+            case ThematicBreakBlock:
+                return new BlockUIContainer(new System.Windows.Controls.Separator());
+
+            default:
+                return null;
+        }
+    }
+
+    private static void AddInlines(InlineCollection target, ContainerInline? container)
+    {
+        if (container == null)
+            return;
+
+        foreach (var inline in container)
+        {
+            switch (inline)
+            {
+                case LiteralInline literal:
+                    target.Add(new Run(literal.Content.ToString()));
+                    break;
+                case CodeInline code:
+                    target.Add(new Run(code.Content) { FontFamily = new FontFamily("Consolas") });
+                    break;
+                case LineBreakInline lineBreak:
+                    target.Add(lineBreak.IsHard ? new LineBreak() : new Run(" "));
+                    break;
+                case EmphasisInline emphasis:
+                    System.Windows.Documents.Span span = emphasis.DelimiterCount >= 2 ? new Bold() : new Italic();
+                    AddInlines(span.Inlines, emphasis);
+                    target.Add(span);
+                    break;
+                case LinkInline link when !link.IsImage:
+                    var hyperlink = new Hyperlink();
+                    if (Uri.TryCreate(link.Url, UriKind.Absolute, out var uri))
+                        hyperlink.NavigateUri = uri;
+                    AddInlines(hyperlink.Inlines, link);
+                    target.Add(hyperlink);
+                    break;
+                case AutolinkInline autolink:
+                    var auto = new Hyperlink(new Run(autolink.Url));
+                    if (Uri.TryCreate(autolink.IsEmail ? "mailto:" + autolink.Url : autolink.Url, UriKind.Absolute, out var autoUri))
+                        auto.NavigateUri = autoUri;
+                    target.Add(auto);
+                    break;
+                case ContainerInline other:
+                    AddInlines(target, other);
+                    break;
+            }
+        }
+    }
+}
