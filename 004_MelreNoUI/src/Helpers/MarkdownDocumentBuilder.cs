@@ -58,7 +58,7 @@ public static class MarkdownDocumentBuilder
                 return section;
 
             case CodeBlock code:
-                return new Paragraph(new Run(string.Join("\n", code.Lines.Lines.Take(code.Lines.Count))))
+                return new Paragraph(new Run(code.Lines.ToString()))
                 {
                     FontFamily = new FontFamily("Consolas")
                 };
