@@ -207,7 +207,7 @@ namespace MelreNo.Jobs
         }
 
         // Nach dem Hochladen: Backup erstellen und danach die lokale Datei löschen
-        private static void AfterUpload(string localPath,
+        internal static void AfterUpload(string localPath,
             JobDefinition job, CancellationToken cancellationToken)
         {
             // The backup has to be taken before the delete below, because the delete removes its

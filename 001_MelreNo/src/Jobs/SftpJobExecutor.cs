@@ -102,19 +102,8 @@ namespace MelreNo.Jobs
 
             Log.Information("SFTP Upload fertig: {Remote}", remotePath);
 
-            // Backup first, then delete, as for FTP.
-            if (job.BackupEnabled)
-            {
-                cancellationToken.ThrowIfCancellationRequested();
-                BackupHelper.CreateTimestampedBackup(localPath, job);
-            }
-
-            if (job.DeleteAfterTransfer)
-            {
-                cancellationToken.ThrowIfCancellationRequested();
-                File.Delete(localPath);
-                Log.Information("Lokale Datei gelöscht: {Local}", localPath);
-            }
+            // The local after-steps are FTP's: backup first, then delete.
+            FtpJobExecutor.AfterUpload(localPath, job, cancellationToken);
         }
 
         private static async Task DownloadAsync(
