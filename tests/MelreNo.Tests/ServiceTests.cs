@@ -12,6 +12,8 @@ using MelreNo.Service.Jobs;
 using MelreNo.Service.Scheduler;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
 using Quartz;
 
 namespace MelreNo.Tests;
@@ -47,7 +49,9 @@ public class ServiceTests
         services.AddTransient<JobRunner>();
         services.AddTransient<DynamicJob>();
         services.AddScoped<QuartzSchedulerManager>();
-        services.AddLogging();
+        // Quartz keeps the first logger factory in a static; one the provider does not dispose
+        // keeps it usable for the next test's scheduler.
+        services.AddLogging().AddSingleton<ILoggerFactory>(NullLoggerFactory.Instance);
         services.AddQuartz();
         var provider = services.BuildServiceProvider();
         using var scope = provider.CreateScope();
@@ -87,8 +91,7 @@ public class ServiceTests
         var repository = scope.ServiceProvider.GetRequiredService<ISchedulerRepository>();
         var every = new JobDefinition { Id = Guid.NewGuid(), Name = "every", Type = JobType.TSQL, IsActive = true, CronExpression = "* * * * * ?" };
         var other = new JobDefinition { Id = Guid.NewGuid(), Name = "other", Type = JobType.TSQL, IsActive = true, CronExpression = "0 0 3 * * ?" };
-        var broken = new JobDefinition { Id = Guid.NewGuid(), Name = "broken", IsActive = true, CronExpression = "kein cron" };
-        foreach (var job in new[] { every, other, broken })
+        foreach (var job in new[] { every, other })
             await repository.AddJobAsync(job);
 
         var scheduler = await provider.GetRequiredService<ISchedulerFactory>().GetScheduler();
@@ -97,7 +100,6 @@ public class ServiceTests
         {
             var manager = scope.ServiceProvider.GetRequiredService<QuartzSchedulerManager>();
             await manager.InitializeAsync();
-            Assert.False(await scheduler.CheckExists(new JobKey(broken.Id.ToString(), QuartzSchedulerManager.Group)));
 
             var deadline = DateTime.UtcNow.AddSeconds(10);
             while ((await repository.GetMonitorItemsAsync()).Single(i => i.JobId == every.Id).Status == "READY")
@@ -117,6 +119,34 @@ public class ServiceTests
         {
             await scheduler.Shutdown(true);
         }
+    }
+
+    [Fact]
+    public async Task Scheduler_reports_a_past_run_once_and_a_refused_cron_once_until_the_schedule_changes()
+    {
+        await using var provider = await ServicesAsync(new RecordingNotifier());
+        using var scope = provider.CreateScope();
+        var repository = scope.ServiceProvider.GetRequiredService<ISchedulerRepository>();
+        var marker = Guid.NewGuid().ToString("N");
+        var past = new JobDefinition { Id = Guid.NewGuid(), Name = "past " + marker, IsActive = true, ScheduleMode = ScheduleMode.RunOnce, RunOnceAt = DateTime.Now.AddHours(-1) };
+        var broken = new JobDefinition { Id = Guid.NewGuid(), Name = "broken " + marker, IsActive = true, CronExpression = "kein cron" };
+        await repository.AddJobAsync(past);
+        await repository.AddJobAsync(broken);
+
+        var scheduler = await provider.GetRequiredService<ISchedulerFactory>().GetScheduler();
+        var manager = scope.ServiceProvider.GetRequiredService<QuartzSchedulerManager>();
+        await manager.InitializeAsync();
+        await manager.SyncAsync();
+        await manager.SyncAsync();
+
+        Assert.Single(TestSupport.LogLines.Lines, line => line.Contains(past.Name) && line.Contains("Vergangenheit"));
+        Assert.Single(TestSupport.LogLines.Lines, line => line.Contains(broken.Name) && line.Contains("ungültiger Cron"));
+
+        past.RunOnceAt = DateTime.Now.AddHours(1);
+        await repository.UpdateJobAsync(past);
+        await manager.SyncAsync();
+        Assert.Single(await scheduler.GetTriggersOfJob(new JobKey(past.Id.ToString(), QuartzSchedulerManager.Group)));
+        await scheduler.Shutdown();
     }
 
     [Fact]

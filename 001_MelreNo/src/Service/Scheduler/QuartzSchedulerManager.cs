@@ -11,7 +11,9 @@ namespace MelreNo.Service.Scheduler;
 /// <summary>
 /// Keeps the Quartz scheduler in line with the database: each active job is one DynamicJob keyed
 /// by the job's Id. The schedule it was set up with is kept in its JobDataMap, so a sync can tell
-/// a changed schedule.
+/// a changed schedule. The job is durable: one that has no trigger (a run-once time in the past,
+/// a refused cron expression, a run-once that has fired) stays with its schedule, so later syncs
+/// neither schedule nor report it again until the schedule is changed.
 /// </summary>
 public class QuartzSchedulerManager
 {
@@ -34,7 +36,7 @@ public class QuartzSchedulerManager
             await ScheduleAsync(scheduler, job, cancellationToken);
 
         Log.Information("Scheduler initialisiert: {Count} Job(s) geplant",
-            (await scheduler.GetJobKeys(GroupMatcher<JobKey>.GroupEquals(Group), cancellationToken)).Count);
+            (await scheduler.GetTriggerKeys(GroupMatcher<TriggerKey>.GroupEquals(Group), cancellationToken)).Count);
     }
 
     /// <summary>
@@ -77,6 +79,12 @@ public class QuartzSchedulerManager
     {
         var key = new JobKey(job.Id.ToString(), Group);
         var trigger = TriggerBuilder.Create().WithIdentity(key.Name, Group).ForJob(key);
+        var detail = JobBuilder.Create<DynamicJob>()
+            .WithIdentity(key)
+            .StoreDurably()
+            .UsingJobData(DynamicJob.JobIdKey, job.Id.ToString())
+            .UsingJobData(ScheduleKey, ScheduleOf(job))
+            .Build();
 
         if (job.ScheduleMode == ScheduleMode.RunOnce)
         {
@@ -85,6 +93,7 @@ public class QuartzSchedulerManager
             {
                 Log.Information("Job {JobName}: Einmal-Termin {RunOnceAt} liegt in der Vergangenheit - nicht geplant",
                     job.Name, job.RunOnceAt);
+                await scheduler.AddJob(detail, true, cancellationToken);
                 return;
             }
             trigger.StartAt(at);
@@ -99,15 +108,10 @@ public class QuartzSchedulerManager
             {
                 Log.Error(ex, "Job {JobName}: ungültiger Cron-Ausdruck '{Cron}' - nicht geplant",
                     job.Name, job.CronExpression);
+                await scheduler.AddJob(detail, true, cancellationToken);
                 return;
             }
         }
-
-        var detail = JobBuilder.Create<DynamicJob>()
-            .WithIdentity(key)
-            .UsingJobData(DynamicJob.JobIdKey, job.Id.ToString())
-            .UsingJobData(ScheduleKey, ScheduleOf(job))
-            .Build();
 
         await scheduler.ScheduleJob(detail, trigger.Build(), cancellationToken);
         Log.Information("Job {JobName} geplant: {Cron}", job.Name, ScheduleOf(job));
