@@ -8,8 +8,8 @@ using Markdig.Syntax.Inlines;
 namespace MelreNo.UI.Helpers;
 
 /// <summary>
-/// Turns Markdown (parsed by Markdig) into a FlowDocument: headings, paragraphs, lists, quotes, code
-/// and the common inline forms.
+/// Turns Markdown (parsed by Markdig) into a FlowDocument. It converts what the About window's
+/// documents use: headings, paragraphs, lists, bold (and italic) text, inline code and line breaks.
 /// </summary>
 public static class MarkdownDocumentBuilder
 {
@@ -50,22 +50,6 @@ public static class MarkdownDocumentBuilder
                 }
                 return result;
 
-            case QuoteBlock quote:
-                var section = new Section { Margin = new Thickness(16, 0, 0, 0), Foreground = Brushes.DimGray };
-                foreach (var child in quote)
-                    if (ToBlock(child) is { } converted)
-                        section.Blocks.Add(converted);
-                return section;
-
-            case CodeBlock code:
-                return new Paragraph(new Run(code.Lines.ToString()))
-                {
-                    FontFamily = new FontFamily("Consolas")
-                };
-
-            case ThematicBreakBlock:
-                return new BlockUIContainer(new System.Windows.Controls.Separator());
-
             default:
                 return null;
         }
@@ -93,22 +77,6 @@ public static class MarkdownDocumentBuilder
                     System.Windows.Documents.Span span = emphasis.DelimiterCount >= 2 ? new Bold() : new Italic();
                     AddInlines(span.Inlines, emphasis);
                     target.Add(span);
-                    break;
-                case LinkInline link when !link.IsImage:
-                    var hyperlink = new Hyperlink();
-                    if (Uri.TryCreate(link.Url, UriKind.Absolute, out var uri))
-                        hyperlink.NavigateUri = uri;
-                    AddInlines(hyperlink.Inlines, link);
-                    target.Add(hyperlink);
-                    break;
-                case AutolinkInline autolink:
-                    var auto = new Hyperlink(new Run(autolink.Url));
-                    if (Uri.TryCreate(autolink.IsEmail ? "mailto:" + autolink.Url : autolink.Url, UriKind.Absolute, out var autoUri))
-                        auto.NavigateUri = autoUri;
-                    target.Add(auto);
-                    break;
-                case ContainerInline other:
-                    AddInlines(target, other);
                     break;
             }
         }

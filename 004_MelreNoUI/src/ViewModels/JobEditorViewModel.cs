@@ -221,6 +221,7 @@ public partial class JobEditorViewModel : ObservableObject, INotifyDataErrorInfo
         OnPropertyChanged(nameof(IsCustomVisible));
         OnPropertyChanged(nameof(IsExecuteAtEnabled));
         OnPropertyChanged(nameof(IsDayVisible));
+        OnPropertyChanged(nameof(IsTimeEnabled));
 
         BuildCronPreview();
     }
