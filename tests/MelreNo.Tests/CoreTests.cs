@@ -1,6 +1,7 @@
 using Cronos;
 using MelreNo.Core.Configuration;
 using MelreNo.Core.Enums;
+using MelreNo.Core.Models;
 using MelreNo.Core.Security;
 using MelreNo.Core.Services;
 using MelreNo.Core.Utils;
@@ -25,6 +26,24 @@ public class CoreTests
 
         Assert.Equal(expected, cron);
         Assert.NotNull(CronExpression.Parse(cron, CronFormat.IncludeSeconds));
+    }
+
+    [Fact]
+    public void Schedule_mode_change_resets_the_mode_values_with_change_notification()
+    {
+        var job = new JobDefinition { ScheduleMode = ScheduleMode.Daily, DailyTime = new TimeSpan(7, 30, 0) };
+        var changed = new List<string?>();
+        job.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+
+        job.ScheduleMode = ScheduleMode.Monthly;
+        job.DayOfMonth = 15;
+        job.ScheduleMode = ScheduleMode.Daily;
+        job.ScheduleMode = ScheduleMode.Monthly;
+
+        Assert.Equal(1, job.DayOfMonth);
+        Assert.Equal(new TimeSpan(2, 0, 0), job.DailyTime);
+        Assert.Contains(nameof(JobDefinition.DailyTime), changed);
+        Assert.Equal(2, changed.Count(name => name == nameof(JobDefinition.DayOfMonth)));
     }
 
     [Theory]

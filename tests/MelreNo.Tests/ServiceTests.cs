@@ -150,7 +150,7 @@ public class ServiceTests
     }
 
     [Fact]
-    public async Task JobRunner_records_runs_logs_program_output_and_mails_only_failures_with_EmailOnErrorOnly()
+    public async Task JobRunner_records_runs_logs_program_output_fails_on_exit_code_or_cancel_and_mails_only_failures_with_EmailOnErrorOnly()
     {
         var notifier = new RecordingNotifier();
         await using var provider = await ServicesAsync(notifier);
@@ -162,18 +162,32 @@ public class ServiceTests
             Arguments = marker, DirectoryIn = TestSupport.TempDirectory(), EmailEnabled = true, EmailOnErrorOnly = true
         };
         var failed = new JobDefinition { Id = Guid.NewGuid(), Type = JobType.TSQL, EmailEnabled = true, EmailOnErrorOnly = true };
+        var exitCode = new JobDefinition { Id = Guid.NewGuid(), Name = "exit", Type = JobType.Executable, FileIn = Program("exit.sh", "exit 3"), DirectoryIn = ok.DirectoryIn };
+        var slow = new JobDefinition
+        {
+            Id = Guid.NewGuid(), Type = JobType.Executable, FileIn = Program("slow.sh", "sleep 1; touch ran"), DirectoryIn = TestSupport.TempDirectory()
+        };
         var repository = provider.GetRequiredService<ISchedulerRepository>();
         await repository.AddJobAsync(ok);
         await repository.AddJobAsync(failed);
+        await repository.AddJobAsync(exitCode);
+        await repository.AddJobAsync(slow);
 
         await runner.RunAsync(ok, CancellationToken.None);
         await runner.RunAsync(failed, CancellationToken.None);
+        await runner.RunAsync(exitCode, CancellationToken.None);
+        await runner.RunAsync(slow, new CancellationTokenSource(300).Token);
+        await Task.Delay(1500);
 
         var items = (await repository.GetMonitorItemsAsync()).ToDictionary(i => i.JobId);
         Assert.Equal("OK", items[ok.Id].Status);
         Assert.Contains(TestSupport.LogLines.Lines, line => line.Contains("Ausgabe " + marker));
         Assert.Equal("ERROR", items[failed.Id].Status);
         Assert.Equal("JobType TSQL nicht unterstützt oder Executor fehlt: TSQL", items[failed.Id].Message);
+        Assert.Equal("ERROR", items[exitCode.Id].Status);
+        Assert.Contains("Exit-Code 3", items[exitCode.Id].Message);
+        Assert.Equal("ERROR", items[slow.Id].Status);
+        Assert.False(File.Exists(Path.Combine(slow.DirectoryIn, "ran")));
         Assert.False(Assert.Single(notifier.Sent).Success);
     }
 

@@ -44,6 +44,8 @@ namespace MelreNo.Jobs
             process.StartInfo = startInfo;
 
             process.Start();
+            // A cancelled job, as at service stop, ends the program and what it started.
+            using var kill = cancellationToken.Register(() => process.Kill(entireProcessTree: true));
 
             // Streams lesen, bevor wir auf den Exit warten, sonst
             // droht ein Pipe-Deadlock bei großem Output.
@@ -61,10 +63,16 @@ namespace MelreNo.Jobs
 
             Log.Information(output);
 
-            // Output on stderr is logged as an error but does not make the job throw.
+            // Output on stderr is logged as an error but does not make the job throw; an exit code
+            // other than 0 does.
             if (!string.IsNullOrWhiteSpace(errorOutput))
             {
                 Log.Error(errorOutput);
+            }
+
+            if (process.ExitCode != 0)
+            {
+                throw new InvalidOperationException($"Job '{job.Name}': Programm beendet mit Exit-Code {process.ExitCode}.");
             }
         }
     }

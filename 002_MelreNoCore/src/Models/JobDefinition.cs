@@ -55,16 +55,16 @@ public partial class JobDefinition : ObservableObject
 
     /// <summary>
     /// Runs from the generated ScheduleMode setter only when the mode actually changes, so
-    /// reselecting the current mode keeps the entered values. It writes the fields directly, so
-    /// these resets raise no PropertyChanged for the reset properties.
+    /// reselecting the current mode keeps the entered values. It writes the properties, so a bound
+    /// view sees the reset values.
     /// </summary>
     partial void OnScheduleModeChanged(ScheduleMode value)
     {
         switch (value)
         {
-            case ScheduleMode.Custom: intervalSeconds = 30; intervalMinutes = 5; break;
-            case ScheduleMode.Daily: dailyTime = new TimeSpan(2, 0, 0); break;
-            case ScheduleMode.Monthly: dayOfMonth = 1; month = 1; break;
+            case ScheduleMode.Custom: IntervalSeconds = 30; IntervalMinutes = 5; break;
+            case ScheduleMode.Daily: DailyTime = new TimeSpan(2, 0, 0); break;
+            case ScheduleMode.Monthly: DayOfMonth = 1; Month = 1; break;
             // Yearly and RunOnce reset nothing, so values from the previous mode carry over
             // unchanged.
             case ScheduleMode.Yearly: break;

@@ -204,10 +204,12 @@ public partial class JobEditorViewModel : ObservableObject, INotifyDataErrorInfo
     /// Validation also runs when the job is set to null, which yields the "Job ist null" error and
     /// disables Save.
     /// </summary>
-    partial void OnJobChanged(JobDefinition value)
+    partial void OnJobChanged(JobDefinition? oldValue, JobDefinition newValue)
     {
-        if (value != null)
-            value.PropertyChanged += Job_PropertyChanged;
+        if (oldValue != null)
+            oldValue.PropertyChanged -= Job_PropertyChanged;
+        if (newValue != null)
+            newValue.PropertyChanged += Job_PropertyChanged;
         Validate();
     }
 
@@ -379,9 +381,9 @@ public partial class JobEditorViewModel : ObservableObject, INotifyDataErrorInfo
                 var nextLocal = nextUtc.Value.ToLocalTime();
                 var txt = nextLocal.ToString("dd.MM.yyyy HH:mm:ss");
                 NextRuns.Add(txt);
-                // The next search starts after this hit so the same occurrence is never listed
-                // twice.
-                fromUtc = nextUtc.Value.AddSeconds(1);
+                // The next search starts at this hit and excludes it, so the same occurrence is
+                // never listed twice and the one a second later is not skipped.
+                fromUtc = nextUtc.Value;
             }
         }
         catch (Exception)

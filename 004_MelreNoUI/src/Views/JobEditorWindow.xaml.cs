@@ -12,6 +12,8 @@ public partial class JobEditorWindow : Window
         DataContext = vm;
         // Lets the view model close this window without holding a reference to it.
         vm.CloseAction = Close;
+        // Closing releases the job, so a job that outlives the dialog no longer holds the editor.
+        Closed += (_, _) => vm.Job = null!;
     }
 
     /// <summary>
