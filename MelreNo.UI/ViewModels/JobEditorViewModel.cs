@@ -71,7 +71,7 @@ public partial class JobEditorViewModel : ObservableObject, INotifyDataErrorInfo
         Validate();
     }
 
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     private JobDefinition job;
 
     // Watch for changes on the nested Job instance and re-run validation
@@ -81,21 +81,21 @@ public partial class JobEditorViewModel : ObservableObject, INotifyDataErrorInfo
         Validate();
 
         // A null event argument is treated as a change of everything and rebuilds the run preview.
-        if (e?.PropertyName == nameof(Core.Models.JobDefinition.CronExpression) || e == null)
+        if (e?.PropertyName == nameof(JobDefinition.CronExpression) || e == null)
         {
-            this.UpdateCronNextRuns();
+            UpdateCronNextRuns();
         }
 
-        if (e?.PropertyName == nameof(Core.Models.JobDefinition.DailyTime))
+        if (e?.PropertyName == nameof(JobDefinition.DailyTime))
         {
             // Writes the backing field, not DailyTimeString, so OnDailyTimeStringChanged does not
             // run and re-parse, revalidate and rebuild the cron. Seconds are dropped when zero:
             // 07:30:00 shows as "07:30", 07:30:15 as "07:30:15".
-            this.dailyTimeString = Job?.DailyTime.ToString(Job.DailyTime.Seconds == 0 ? "hh\\:mm" : "hh\\:mm\\:ss") ?? string.Empty;
+            dailyTimeString = Job?.DailyTime.ToString(Job.DailyTime.Seconds == 0 ? "hh\\:mm" : "hh\\:mm\\:ss") ?? string.Empty;
             OnPropertyChanged(nameof(DailyTimeString));
         }
 
-        if (e?.PropertyName == nameof(Core.Models.JobDefinition.Type))
+        if (e?.PropertyName == nameof(JobDefinition.Type))
         {
             OnJobTypeChanged();
         }
@@ -104,100 +104,100 @@ public partial class JobEditorViewModel : ObservableObject, INotifyDataErrorInfo
         // Job directly, like those from the browse dialogs, reach the UI.
         switch (e?.PropertyName)
         {
-            case nameof(Core.Models.JobDefinition.Name):
+            case nameof(JobDefinition.Name):
                 OnPropertyChanged(nameof(JobName));
                 break;
-            case nameof(Core.Models.JobDefinition.CronExpression):
+            case nameof(JobDefinition.CronExpression):
                 OnPropertyChanged(nameof(JobCronExpression));
                 break;
-            case nameof(Core.Models.JobDefinition.Server):
+            case nameof(JobDefinition.Server):
                 OnPropertyChanged(nameof(JobServer));
                 break;
-            case nameof(Core.Models.JobDefinition.Port):
+            case nameof(JobDefinition.Port):
                 OnPropertyChanged(nameof(JobPort));
                 break;
-            case nameof(Core.Models.JobDefinition.FileIn):
+            case nameof(JobDefinition.FileIn):
                 OnPropertyChanged(nameof(JobFileIn));
                 break;
-            case nameof(Core.Models.JobDefinition.DirectoryIn):
+            case nameof(JobDefinition.DirectoryIn):
                 OnPropertyChanged(nameof(JobDirectoryIn));
                 break;
-            case nameof(Core.Models.JobDefinition.BackupDirectory):
+            case nameof(JobDefinition.BackupDirectory):
                 OnPropertyChanged(nameof(JobBackupDirectory));
                 break;
-            case nameof(Core.Models.JobDefinition.BackupEnabled):
+            case nameof(JobDefinition.BackupEnabled):
                 OnPropertyChanged(nameof(BackupEnabled));
                 break;
-            case nameof(Core.Models.JobDefinition.Arguments):
+            case nameof(JobDefinition.Arguments):
                 OnPropertyChanged(nameof(JobArguments));
                 break;
-            case nameof(Core.Models.JobDefinition.TransferDirection):
+            case nameof(JobDefinition.TransferDirection):
                 OnPropertyChanged(nameof(JobTransferDirection));
                 break;
-            case nameof(Core.Models.JobDefinition.EmailEnabled):
+            case nameof(JobDefinition.EmailEnabled):
                 OnPropertyChanged(nameof(EmailEnabled));
                 OnPropertyChanged(nameof(IsEmailCertificateOptionAvailable));
                 OnPropertyChanged(nameof(IsEmailSmtpOptionAvailable));
                 NotifyEmailTestCanExecuteChanged();
                 break;
-            case nameof(Core.Models.JobDefinition.EmailTransport):
+            case nameof(JobDefinition.EmailTransport):
                 NotifyEmailTransportChanged();
                 break;
-            case nameof(Core.Models.JobDefinition.EmailGraphTenantId):
+            case nameof(JobDefinition.EmailGraphTenantId):
                 OnPropertyChanged(nameof(JobEmailGraphTenantId));
                 break;
-            case nameof(Core.Models.JobDefinition.EmailGraphClientId):
+            case nameof(JobDefinition.EmailGraphClientId):
                 OnPropertyChanged(nameof(JobEmailGraphClientId));
                 break;
-            case nameof(Core.Models.JobDefinition.EmailServer):
+            case nameof(JobDefinition.EmailServer):
                 OnPropertyChanged(nameof(JobEmailServer));
                 break;
-            case nameof(Core.Models.JobDefinition.EmailSender):
+            case nameof(JobDefinition.EmailSender):
                 OnPropertyChanged(nameof(JobEmailSender));
                 break;
-            case nameof(Core.Models.JobDefinition.EmailRecipient):
+            case nameof(JobDefinition.EmailRecipient):
                 OnPropertyChanged(nameof(JobEmailRecipient));
                 break;
-            case nameof(Core.Models.JobDefinition.EmailOnErrorOnly):
+            case nameof(JobDefinition.EmailOnErrorOnly):
                 OnPropertyChanged(nameof(EmailOnErrorOnly));
                 break;
-            case nameof(Core.Models.JobDefinition.EmailUseTls):
+            case nameof(JobDefinition.EmailUseTls):
                 OnPropertyChanged(nameof(EmailUseTls));
                 OnPropertyChanged(nameof(IsEmailCertificateOptionAvailable));
                 break;
-            case nameof(Core.Models.JobDefinition.EmailAcceptAnyCertificate):
+            case nameof(JobDefinition.EmailAcceptAnyCertificate):
                 OnPropertyChanged(nameof(EmailAcceptAnyCertificate));
                 break;
-            case nameof(Core.Models.JobDefinition.EmailUsername):
+            case nameof(JobDefinition.EmailUsername):
                 OnPropertyChanged(nameof(JobEmailUsername));
                 break;
         }
     }
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     private ScheduleMode scheduleMode;
 
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     private int intervalSeconds;
 
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     private int intervalMinutes;
 
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     private DateTime runOnceAt;
 
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     private TimeSpan dailyTime;
 
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     private int dayOfMonth;
 
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     private int month;
 
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     private string dailyTimeString;
 
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     private ObservableCollection<string> nextRuns;
 
     /// <summary>
@@ -378,9 +378,7 @@ public partial class JobEditorViewModel : ObservableObject, INotifyDataErrorInfo
                 // No value means the expression has no further match, and the list then holds
                 // fewer than five entries.
                 if (!nextUtc.HasValue) break;
-                var nextLocal = nextUtc.Value.ToLocalTime();
-                var txt = nextLocal.ToString("dd.MM.yyyy HH:mm:ss");
-                NextRuns.Add(txt);
+                NextRuns.Add(nextUtc.Value.ToLocalTime().ToString("dd.MM.yyyy HH:mm:ss"));
                 // The next search starts at this hit and excludes it, so the same occurrence is
                 // never listed twice and the one a second later is not skipped.
                 fromUtc = nextUtc.Value;
@@ -716,7 +714,7 @@ public partial class JobEditorViewModel : ObservableObject, INotifyDataErrorInfo
     /// skipped. Whether to add or update is decided by looking up Job.Id in the repository. On any
     /// exception the full exception text is shown and the dialog stays open.
     /// </summary>
-    [RelayCommandAttribute(CanExecute = nameof(CanSave))]
+    [RelayCommand(CanExecute = nameof(CanSave))]
     private async Task Save()
     {
         try
@@ -813,10 +811,10 @@ public partial class JobEditorViewModel : ObservableObject, INotifyDataErrorInfo
         }
     }
 
-    [RelayCommandAttribute]
+    [RelayCommand]
     private void Cancel() => CloseAction?.Invoke();
 
-    [RelayCommandAttribute(CanExecute = nameof(IsConnectionVisible))]
+    [RelayCommand(CanExecute = nameof(IsConnectionVisible))]
     private async Task TestConnection()
     {
         if (Job == null)
@@ -888,7 +886,7 @@ public partial class JobEditorViewModel : ObservableObject, INotifyDataErrorInfo
         }
     }
 
-    [RelayCommandAttribute(CanExecute = nameof(EmailEnabled))]
+    [RelayCommand(CanExecute = nameof(EmailEnabled))]
     private async Task TestEmailConnection()
     {
         if (Job == null)
@@ -930,7 +928,7 @@ public partial class JobEditorViewModel : ObservableObject, INotifyDataErrorInfo
             result.Success ? MessageBoxImage.Information : MessageBoxImage.Error);
     }
 
-    [RelayCommandAttribute]
+    [RelayCommand]
     private void BrowseFileIn()
     {
         // The script filter applies only to Executable jobs; for transfers the dialog has no
@@ -949,7 +947,7 @@ public partial class JobEditorViewModel : ObservableObject, INotifyDataErrorInfo
         }
     }
 
-    [RelayCommandAttribute]
+    [RelayCommand]
     private void BrowseDirectoryIn()
     {
         using var dialog = new System.Windows.Forms.FolderBrowserDialog();
@@ -959,7 +957,7 @@ public partial class JobEditorViewModel : ObservableObject, INotifyDataErrorInfo
         }
     }
 
-    [RelayCommandAttribute]
+    [RelayCommand]
     private void BrowseBackupDirectory()
     {
         using var dialog = new System.Windows.Forms.FolderBrowserDialog();
@@ -1043,11 +1041,9 @@ public partial class JobEditorViewModel : ObservableObject, INotifyDataErrorInfo
                 }
                 else
                 {
-                    var pathConfig = PathConfiguration.Create();
-                    var policyError = string.Empty;
                     // The message comes from ExecutablePolicy and is shown as is on the file
                     // field.
-                    if (!ExecutablePolicy.IsAllowed(Job.FileIn, pathConfig, out policyError))
+                    if (!ExecutablePolicy.IsAllowed(Job.FileIn, PathConfiguration.Create(), out var policyError))
                     {
                         AddError("JobFileIn", policyError);
                     }
@@ -1092,7 +1088,7 @@ public partial class JobEditorViewModel : ObservableObject, INotifyDataErrorInfo
             {
                 // Only Daily, Monthly and Yearly use the time, so in other modes an invalid text
                 // is not an error.
-                if (string.IsNullOrWhiteSpace(DailyTimeString) || !TryParseTime(DailyTimeString, out var _))
+                if (string.IsNullOrWhiteSpace(DailyTimeString) || !TryParseTime(DailyTimeString, out _))
                 {
                     AddError("DailyTimeString", "Ungültiges Zeitformat. Erwartet HH:mm oder HH:mm:ss");
                 }
