@@ -21,7 +21,6 @@ using MelreNo.Service.Services;
 using MelreNo.UI.Views;
 using Syncfusion.Licensing;
 using MelreNo.UI.ViewModels;
-using DomainModels = MelreNo.Core.Models;
 
 namespace MelreNo.UI;
 

@@ -2,6 +2,7 @@ using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using MelreNo.Data.Context;
 using System.Data;
+using MelreNo.Core.Enums;
 using MelreNo.Core.Models;
 using System;
 using System.Collections.Generic;
@@ -40,7 +41,7 @@ namespace MelreNo.Data.Services
                 await connection.OpenAsync();
                 using var cmd = new SqliteCommand(
                     "UPDATE Jobs SET ScheduleMode = @custom WHERE ScheduleMode = 0", connection);
-                cmd.Parameters.AddWithValue("@custom", 5);
+                cmd.Parameters.AddWithValue("@custom", (int)ScheduleMode.Custom);
                 var rows = await cmd.ExecuteNonQueryAsync();
                 if (rows > 0)
                     Log.Information("DB Migration: {Rows} jobs with old ScheduleMode 'Once' migrated to 'Custom'", rows);

@@ -51,7 +51,7 @@ namespace MelreNo.Jobs
             }
             finally
             {
-                client?.Dispose();
+                client.Dispose();
             }
         }
 

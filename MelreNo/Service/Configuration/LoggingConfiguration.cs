@@ -45,9 +45,9 @@ public static class LoggingConfiguration
     {
         try
         {
-            var Path = GetFlagFilePath();
-            if (File.Exists(Path))
-                return File.ReadAllText(Path).Trim() == "1";
+            var path = GetFlagFilePath();
+            if (File.Exists(path))
+                return File.ReadAllText(path).Trim() == "1";
         }
         catch
         {
@@ -58,10 +58,10 @@ public static class LoggingConfiguration
 
     private static string GetFlagFilePath()
     {
-        var Paths = PathConfiguration.Create();
+        var paths = PathConfiguration.Create();
         // Creates the base directory first so the first Save does not fail.
-        Directory.CreateDirectory(Paths.BaseDirectory);
+        Directory.CreateDirectory(paths.BaseDirectory);
 
-        return System.IO.Path.Combine(Paths.BaseDirectory, FlagFileName);
+        return Path.Combine(paths.BaseDirectory, FlagFileName);
     }
 }

@@ -46,9 +46,9 @@ public static class SqlLogFormatter
                 if (!isDebugEnabled())
                     return;
 
-                var Formatted = Format(message);
-                if (Formatted != null)
-                    Log.Debug("{Sql:l}", Formatted);
+                var formatted = Format(message);
+                if (formatted != null)
+                    Log.Debug("{Sql:l}", formatted);
             },
             [RelationalEventId.CommandExecuted, RelationalEventId.CommandError],
             LogLevel.Debug,
